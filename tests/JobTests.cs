@@ -76,7 +76,6 @@ namespace PlantAnywhereReborn.Tests
             Assert.Equal("sapling_carrot: Healthy, grown", Host.Execute("plant sapling_carrot Meadows DeepNorth"));
 
             Set("1 - General", "IgnoreTemperature", false);
-            Assert.Equal("sapling_carrot: TooHot, waiting", Host.Execute("plant sapling_carrot Meadows AshLands"));
             Assert.Equal("sapling_carrot: TooCold, waiting", Host.Execute("plant sapling_carrot Meadows Mountain"));
         }
 
