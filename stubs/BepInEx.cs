@@ -128,11 +128,27 @@ namespace BepInEx.Configuration
         internal string Description { get; }
 
         /// <summary>
-        /// Sets the value from its text in the file; text that can't be read throws, and the
-        /// entry keeps its value.
+        /// Sets the value from its text in the file; text that can't be read leaves it as it was.
         /// </summary>
         internal abstract void SetSerializedValue(string text);
         internal abstract string GetSerializedValue();
+
+        /// <summary>
+        /// Reads a value from its text in the file; text that can't be read gives false.
+        /// </summary>
+        internal static bool TryDeserialize<T>(string text, out T value)
+        {
+            try
+            {
+                value = (T)Deserialize(typeof(T), text);
+                return true;
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
+            {
+                value = default;
+                return false;
+            }
+        }
 
         // Bools are written as true/false, flag enums as "Meadows, Swamp"; in strings, backslashes
         // and line breaks are escaped so that the value stays on its line.
@@ -149,7 +165,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        private protected static object Deserialize(Type type, string text)
+        private static object Deserialize(Type type, string text)
         {
             if (type == typeof(string))
             {
@@ -189,7 +205,14 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal override void SetSerializedValue(string text) => Value = (T)Deserialize(typeof(T), text);
+        internal override void SetSerializedValue(string text)
+        {
+            if (TryDeserialize(text, out T value))
+            {
+                Value = value;
+            }
+        }
+
         internal override string GetSerializedValue() => Serialize(_value);
     }
 
@@ -216,8 +239,9 @@ namespace BepInEx.Configuration
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         /// <summary>
-        /// Binding a key already bound gives the same entry; a new entry takes the file's value
-        /// when the file has a readable one, and the file is saved with it.
+        /// Binding a key already bound gives the same entry; a new entry starts from the file's
+        /// value when the file has a readable one, without a change being raised, and the file is
+        /// saved with it.
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -226,11 +250,11 @@ namespace BepInEx.Configuration
             {
                 return (ConfigEntry<T>)known;
             }
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
-            if (_fileValues.TryGetValue((section, key), out string text))
+            if (!_fileValues.TryGetValue((section, key), out string text) || !ConfigEntryBase.TryDeserialize(text, out T value))
             {
-                TrySetSerializedValue(entry, text);
+                value = defaultValue;
             }
+            var entry = new ConfigEntry<T>(this, section, key, value, description);
             _entries.Add(entry);
             if (SaveOnConfigSet)
             {
@@ -249,7 +273,7 @@ namespace BepInEx.Configuration
             {
                 if (_fileValues.TryGetValue((entry.Section, entry.Key), out string text))
                 {
-                    TrySetSerializedValue(entry, text);
+                    entry.SetSerializedValue(text);
                 }
             }
         }
@@ -279,18 +303,6 @@ namespace BepInEx.Configuration
                 Save();
             }
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-        }
-
-        private static void TrySetSerializedValue(ConfigEntryBase entry, string text)
-        {
-            try
-            {
-                entry.SetSerializedValue(text);
-            }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
-            {
-                // A value that can't be read leaves the entry as it was.
-            }
         }
 
         private Dictionary<(string, string), string> ReadFile()
