@@ -56,7 +56,7 @@ namespace PlantAnywhereReborn
             ApplyPatches();
             SetupWatcher();
 
-            Log.LogInfo($"{ModName} {ModVersion} par ZenbeDor chargé.");
+            Log.LogInfo($"{ModName} {ModVersion} par {ModAuthor} chargé.");
         }
 
         private void ApplyPatches()
